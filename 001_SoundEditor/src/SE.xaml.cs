@@ -16,6 +16,7 @@ using Microsoft.Win32;
 using SoundEditor.Classes;
 using System.IO.MemoryMappedFiles;
 using System.Windows.Media.Animation;
+using VideoEditor;
 
 namespace SoundEditor
 {
@@ -1706,8 +1707,8 @@ namespace SoundEditor
         }
 
         /// <summary>
-        /// Changing the trim range unchecks every effect, which rebuilds the sound from the source
-        /// with the new bounds.
+        /// Changing the trim range unchecks every effect, then the sound is cut from the source to
+        /// the new bounds.
         /// </summary>
         private void rangeSlider_RangeChanged(object sender, EventArgs e)
         {
@@ -1747,6 +1748,7 @@ namespace SoundEditor
             {
                 effectRobot.IsChecked = false;
             }
+            removeEffect();
         }
 
         private void MovedWindow_Loaded(object sender, RoutedEventArgs e)

@@ -18,6 +18,7 @@ using Rect = System.Windows.Rect;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using Color = System.Windows.Media.Color;
 using Path = System.IO.Path;
+using VideoEditor;
 
 namespace ImageEditor
 {
@@ -373,7 +374,7 @@ namespace ImageEditor
         /// </summary>
         private void updateColorHueSaturation(Mat src, int hue, int saturation)
         {
-            Mat hsvMat = new Mat(src.Width, src.Height, MatType.CV_8UC2, 3);
+            Mat hsvMat = new Mat(src.Width, src.Height, MatType.CV_8UC2, new Scalar(3));
             Cv2.CvtColor(src, hsvMat, ColorConversionCodes.BGR2HSV);
             for (int rows = 0; rows < hsvMat.Height; rows++)
             {
