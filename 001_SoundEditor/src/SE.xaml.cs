@@ -25,14 +25,14 @@ namespace SoundEditor
         private static int id = 0;
 
         private DispatcherTimer rewPosTimer = new DispatcherTimer();
-        private string path;
+        private string path = Path.GetTempPath() + "tempsova\\";
         private MemoryMappedFile mmf;
         private Mp3FileReader mp3Reader; 
         private string pathToFile = string.Empty;
         private string extension = string.Empty;
 
         private string reserveName = string.Empty;
-        public SoundOptions so;
+        public SoundOptions so = new SoundOptions();
 
         private double soundLenght;
 
@@ -155,6 +155,7 @@ namespace SoundEditor
                     pcm.Read(buffer, 0, l);
                     writer.Write(buffer, 0, l);
                     writer.Flush();
+                    pcm.Dispose();
                 }
                 if (fileInfo.Extension == ".wav")
                 {   WaveStream pcm = WaveFormatConversionStream.CreatePcmStream(new WaveFileReader(so.pathToFile));
@@ -167,6 +168,7 @@ namespace SoundEditor
                     pcm.Read(buffer, 0, l);
                     writer.Write(buffer, 0, l);
                     writer.Flush();
+                    pcm.Dispose();
                 }
 
                 // Every loaded sound is converted to 32-bit float stereo, which the effect loops
@@ -258,6 +260,8 @@ namespace SoundEditor
             // SetLength trims anything left over from a longer earlier sound.
             rangeSlider.sourceSound.SetLength(rangeSlider.sound.Length);
 
+            if (rangeSlider.waveOut != null)
+                rangeSlider.waveOut.Dispose();
             rangeSlider.waveOut = null;
 
             extension = ".wav";
@@ -268,6 +272,8 @@ namespace SoundEditor
         {
             soundLenght = rangeSlider.UpperValue - rangeSlider.LowerValue;
             rangeSlider.sound.Seek(0, SeekOrigin.Begin);
+            if (rangeSlider.waveOut != null)
+                rangeSlider.waveOut.Dispose();
             rangeSlider.waveOut = new WaveOut();
             rangeSlider.waveFileReader = new WaveFileReader(rangeSlider.sound);
             
@@ -353,13 +359,14 @@ namespace SoundEditor
             {
                 // Bits per sample are read at WAV header offset 34.
                 int bitsPerSample = BitConverter.ToInt16(rangeSlider.sound.ToArray(), 34);
+                bool noEffects = (effectGaint.IsChecked == false) && (effectEcho.IsChecked == false) && (effectGnome.IsChecked == false) && (effectPhone.IsChecked == false) && (effectXenos.IsChecked == false) && (effectRobot.IsChecked == false);
 
-                // An untrimmed MP3 is copied as is rather than encoded again.
-                if ((rangeSlider.sourceSound.Length == rangeSlider.sound.Length) && extension == ".mp3" && pathToFile != saveFileDialog.FileName)
+                // An MP3 with no trim and no effects is copied as is rather than encoded again.
+                if ((rangeSlider.sourceSound.Length == rangeSlider.sound.Length) && extension == ".mp3" && noEffects && pathToFile != saveFileDialog.FileName)
                 {
                     File.Copy(pathToFile, saveFileDialog.FileName, true);
                 }
-                if ((rangeSlider.sourceSound.Length != rangeSlider.sound.Length) || extension == ".wav")
+                if ((rangeSlider.sourceSound.Length != rangeSlider.sound.Length) || extension == ".wav" || !noEffects)
                 {
                     ConvertWavStreamToMp3File(ref rangeSlider.sound, saveFileDialog.FileName, bitsPerSample);
                 }
@@ -503,6 +510,7 @@ namespace SoundEditor
             if (rangeSlider.sound.Length != 0)
             {
                 reserveName = "soundStudio_" + id.ToString() + ".mp3";
+                Directory.CreateDirectory(path);
                 DirectoryInfo dirInfo = new DirectoryInfo(path);
                 FileInfo[] files = dirInfo.GetFiles();
 
@@ -599,6 +607,7 @@ namespace SoundEditor
             {
                 playStop.IsChecked = false;
 
+                rangeSlider.waveOut.Dispose();
                 rangeSlider.waveOut = null;
                 rangeSlider.waveFileReader = null;
             }
@@ -679,6 +688,7 @@ namespace SoundEditor
                              fileStream.Read(byteBuffer, 0, (int)fileStream.Length);
 
                              rangeSlider.sound.Write(byteBuffer, 0, (int)fileStream.Length);
+                             fileStream.Close();
                             break;
 
                         case ".mp3":
@@ -732,7 +742,7 @@ namespace SoundEditor
                 }
 
                 // The source copy is taken only after every size check has passed.
-                rangeSlider.sourceSound = new MemoryStream(rangeSlider.sound.ToArray());
+                rangeSlider.sourceSound.Write(rangeSlider.sound.ToArray(), 0, (int)rangeSlider.sound.Length);
 
                 pathToFile = openFileDialog.FileName;
                 extension = fileInfo.Extension;
@@ -911,7 +921,9 @@ namespace SoundEditor
 
             float firstBuffInventedKey = 0;
 
-            float[] buffer = new float[64000];
+            // The right channel sits dataStep samples after the left one, so the buffer holds
+            // both rings for any sample rate.
+            float[] buffer = new float[needBufferSize + dataStep];
 
             float buf0 = 0, buf1 = 0, buf2 = 0, buf3 = 0, buf4 = 0, iBuf0, iBuf1;
 
@@ -1408,6 +1420,11 @@ namespace SoundEditor
                     soundCanvas.Children.Remove(WP);
                     soundCanvas.IsEnabled = true;
                     this.IsEnabled = true;
+                    if (tsk.IsFaulted)
+                    {
+                        (sender as CheckBox).IsChecked = false;
+                        QMessage.Show(tsk.Exception.InnerException.Message, MessageBoxButton.OK);
+                    }
                 }));
             });
         }
@@ -1450,6 +1467,11 @@ namespace SoundEditor
                     soundCanvas.Children.Remove(WP);
                     soundCanvas.IsEnabled = true;
                     this.IsEnabled = true;
+                    if (tsk.IsFaulted)
+                    {
+                        (sender as CheckBox).IsChecked = false;
+                        QMessage.Show(tsk.Exception.InnerException.Message, MessageBoxButton.OK);
+                    }
                 }));
             });
 
@@ -1488,6 +1510,11 @@ namespace SoundEditor
                     soundCanvas.Children.Remove(WP);
                     soundCanvas.IsEnabled = true;
                     this.IsEnabled = true;
+                    if (tsk.IsFaulted)
+                    {
+                        (sender as CheckBox).IsChecked = false;
+                        QMessage.Show(tsk.Exception.InnerException.Message, MessageBoxButton.OK);
+                    }
                 }));
             });
 
@@ -1519,6 +1546,11 @@ namespace SoundEditor
                     soundCanvas.Children.Remove(WP);
                     soundCanvas.IsEnabled = true;
                     this.IsEnabled = true;
+                    if (tsk.IsFaulted)
+                    {
+                        (sender as CheckBox).IsChecked = false;
+                        QMessage.Show(tsk.Exception.InnerException.Message, MessageBoxButton.OK);
+                    }
                 }));
             });
 
@@ -1551,6 +1583,11 @@ namespace SoundEditor
                      soundCanvas.Children.Remove(WP);
                      soundCanvas.IsEnabled = true;
                      this.IsEnabled = true;
+                     if (tsk.IsFaulted)
+                     {
+                         (sender as CheckBox).IsChecked = false;
+                         QMessage.Show(tsk.Exception.InnerException.Message, MessageBoxButton.OK);
+                     }
                  }));
             });
            
@@ -1584,6 +1621,11 @@ namespace SoundEditor
                      soundCanvas.Children.Remove(WP);
                      soundCanvas.IsEnabled = true;
                      this.IsEnabled = true;
+                     if (tsk.IsFaulted)
+                     {
+                         (sender as CheckBox).IsChecked = false;
+                         QMessage.Show(tsk.Exception.InnerException.Message, MessageBoxButton.OK);
+                     }
                  }));
 
             });

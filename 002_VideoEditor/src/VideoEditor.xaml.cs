@@ -217,8 +217,8 @@ namespace VideoEditor
                         {
                             return;
                         }
-                        // The selected camera is gone: recording is abandoned, its partial file
-                        // deleted, and the list rebuilt.
+                        // The selected camera is gone: recording is stopped and abandoned, its
+                        // partial file deleted, the list rebuilt and the preview started again.
                         isCapturing = false;
                         QMessage.Show("Ошибка! Устройство видеозаписи не найдено!", MessageBoxButton.OK);
                         VidDevices.Items.Clear();
@@ -228,10 +228,12 @@ namespace VideoEditor
                         }
                         VidDevices.SelectedIndex = 0;
                         VidDevices.IsEnabled = true;
+                        stopRecording();
                         isRecording = false;
                         
                         File.Delete(path);
                         path = "";
+                        startCapturing();
                     }
 
                     if (isPhotograph)
@@ -243,6 +245,7 @@ namespace VideoEditor
                             return;
                         }
                         stopPhotoSession();
+                        isPhotograph = false;
                         VidDevices.Items.Clear();
                         foreach (string videoDevice in foundDevices)
                         {
@@ -261,15 +264,15 @@ namespace VideoEditor
                             {
                                 VidDevices.SelectedItem = nameOfDev;
                             }
-                            else
+                            else if (!foundDevices.Contains(nameOfDev))
                             {
                                 VidDevices.SelectedIndex = 0;
                             }
                         }
                     }
                 }
-                // The first cameras appeared while the list was empty: fill it and select the
-                // first.
+                // The first cameras appeared while the list was empty: fill it, select the
+                // first and start its preview.
                 if ((foundDevices.Count != 0) && (combobox.Count == 0))
                 {
                     for (int i = 0; i < foundDevices.Count; i++)
@@ -277,6 +280,7 @@ namespace VideoEditor
                         VidDevices.Items.Add(foundDevices[i]);
                     }
                     VidDevices.SelectedIndex = 0;
+                    startCapturing();
                 }
                 // All cameras are gone: clear the list and abort any recording or series.
                 if ((foundDevices.Count == 0) && (combobox.Count != 0))
@@ -287,6 +291,7 @@ namespace VideoEditor
                     {
                         QMessage.Show("Ошибка! Устройство видеозаписи не найдено!", MessageBoxButton.OK);
                         VidDevices.IsEnabled = true;
+                        stopRecording();
                         isRecording = false;
                         File.Delete(path);
                         path = "";
@@ -406,6 +411,7 @@ namespace VideoEditor
             date = date.Replace(Convert.ToChar(58), Convert.ToChar(95));
             date = date.Replace(Convert.ToChar(32), Convert.ToChar(95));
             date = date.Replace(Convert.ToChar(46), Convert.ToChar(95));
+            date = date.Replace(Convert.ToChar(47), Convert.ToChar(95));
             return date;
         }
 
@@ -432,8 +438,9 @@ namespace VideoEditor
         /// </summary>
         private void startRecording()
         {
-            // Requires at least one audio device. The first one found is always used.
-            WebcamViewer.AudioDevice = AudioDevices[0];
+            // The first audio device found is used. Without one, the video is recorded without sound.
+            if (AudioDevices.Count != 0)
+                WebcamViewer.AudioDevice = AudioDevices[0];
             // The returned path is what later gets sent, deleted on restart, or removed on cancel.
             path = WebcamViewer.StartRecording();
         }
@@ -459,7 +466,7 @@ namespace VideoEditor
         {
             FFMpegConverter converter = new FFMpegConverter();
             path = tempDir + getDateForName(path) + ".mp4";
-            converter.Invoke(@" -i " + tempDir + "video.mp4" + " -c:v h264 -preset ultrafast -b:v 1450K " + path);
+            converter.Invoke(@" -i """ + tempDir + "video.mp4" + "\" -c:v h264 -preset ultrafast -b:v 1450K \"" + path + "\"");
             SendMemory(path);
             File.Delete(tempDir + "video.mp4");
         }
@@ -520,13 +527,16 @@ namespace VideoEditor
                 {
                     // Reads 5 images per second and writes at 30 fps. 50 images give a 10-second
                     // video. -y overwrites an existing output file.
-                    converter.Invoke(@"-framerate " + picRate + " -i " + dirForSnapShots + "image%03d.jpg -c:v libx264 -r 30 " + path + " -y");
+                    converter.Invoke(@"-framerate " + picRate + " -i \"" + dirForSnapShots + "image%03d.jpg\" -c:v libx264 -r 30 \"" + path + "\" -y");
                 }
                 catch (Exception ex)
                 {
+                    // A failed conversion is shown and leaves isDone false: the images stay and
+                    // no path is sent.
                     MessageBox.Show(ex.Message);
+                    isDone = false;
+                    return;
                 }
-                // Set even if ffmpeg threw, since the exception is only shown.
                 isDone = true;
             }
             // Both the renamed .jpg files and any remaining .Jpeg files are removed before the
@@ -645,8 +655,9 @@ namespace VideoEditor
         private void videoDevices_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
             // Index-based lookup: the combo box order must match VideoDevices. A SelectedIndex of
-            // -1 after Items.Clear() would fail here.
-            WebcamViewer.VideoDevice = VideoDevices[VidDevices.SelectedIndex];
+            // -1 after Items.Clear() selects nothing.
+            if (VidDevices.SelectedIndex != -1)
+                WebcamViewer.VideoDevice = VideoDevices[VidDevices.SelectedIndex];
         }
 
         /// <summary>

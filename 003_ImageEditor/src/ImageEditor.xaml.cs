@@ -67,10 +67,13 @@ namespace ImageEditor
             {
                 try
                 {
-                    var MMFView = MemoryMappedFile.OpenExisting("SOVAMESSANGER").CreateViewAccessor();
+                    var MMF = MemoryMappedFile.OpenExisting("SOVAMESSANGER");
+                    var MMFView = MMF.CreateViewAccessor();
                     UInt16 pathLenth = MMFView.ReadUInt16(54);
                     var buffer = new byte[pathLenth];
                     MMFView.ReadArray<byte>(56, buffer, 0, buffer.Length);
+                    MMFView.Dispose();
+                    MMF.Dispose();
                     
                     // A length of 0 or 1 is treated as having no path, and the editor stays empty.
                     if (pathLenth > 1)
@@ -150,13 +153,14 @@ namespace ImageEditor
         }
 
         /// <summary>
-        /// Fits the picture into the pictureImg box while keeping the aspect ratio, and centres it
-        /// along the shorter side. percent is display units per bitmap pixel. Example: a 1000x2000
-        /// bitmap in a 400-high box is shown 200 wide, so percent is 0.2.
+        /// Fits the picture into the pictureImg box while keeping the aspect ratio: by height when it
+        /// is relatively taller than the box, else by width. It is centred along the other side.
+        /// percent is display units per bitmap pixel. Example: a 1000x2000 bitmap in a 400-high box
+        /// is shown 200 wide, so percent is 0.2.
         /// </summary>
         private void changePictureImgSize()
         {
-            if (bitmap.Height >= bitmap.Width)
+            if (bitmap.Height * pictureImg.Width >= bitmap.Width * pictureImg.Height)
             {
                 double newPictureWidth = (pictureImg.Height * bitmap.Width) / bitmap.Height;
                 if (pictureImg.Width < newPictureWidth) backgroundRectangle.Width = newPictureWidth;
@@ -273,6 +277,7 @@ namespace ImageEditor
             oldSource = BitmapToMat(oldBitmap);
 
             source = BitmapToMat(bitmap);
+            if (source.Channels() == 3) source = rgbToRgba(source);
 
             insertImage();
         }
@@ -289,6 +294,7 @@ namespace ImageEditor
             oldSource = BitmapToMat(oldBitmap);
 
             source = BitmapToMat(bitmap);
+            if (source.Channels() == 3) source = rgbToRgba(source);
 
             insertImage();
         }
@@ -460,16 +466,19 @@ namespace ImageEditor
 
         private void verticalReflectionBtn_Click(object sender, RoutedEventArgs e)
         {
+            if (bitmap == null) return;
             if (isDelColor) isDelColor = false; verticalReflection();
         }
 
         private void horizontalReflectionBtn_Click(object sender, RoutedEventArgs e)
         {
+            if (bitmap == null) return;
             if (isDelColor) isDelColor = false; horizontalReflection();
         }
 
         private void savePicBtn_Click(object sender, RoutedEventArgs e)
         {
+            if (bitmap == null) return;
             if (isDelColor) isDelColor = false; saveBitmap();
         }
 
@@ -479,6 +488,7 @@ namespace ImageEditor
         /// </summary>
         private void resetBtn_Click(object sender, RoutedEventArgs e)
         {
+            if (bitmap == null) return;
             if (isDelColor) isDelColor = false;
             bitmap = MatToBitmap(protoSource);
             protoSource.CopyTo(source);
@@ -1182,6 +1192,8 @@ namespace ImageEditor
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             changeSizes();
+            // With no picture loaded, the editor stays empty.
+            if (bitmap == null) return;
             changePictureImgSize();
             insertImage();
             createBorderCut();
