@@ -438,7 +438,8 @@ namespace VideoEditor
         /// </summary>
         private void startRecording()
         {
-            // The first audio device found is used. Without one, the video is recorded without sound.
+            // The first audio device found is used. Without one, the video is recorded without
+            // sound.
             if (AudioDevices.Count != 0)
                 WebcamViewer.AudioDevice = AudioDevices[0];
             // The returned path is what later gets sent, deleted on restart, or removed on cancel.
