@@ -1420,11 +1420,7 @@ namespace SoundEditor
                     soundCanvas.Children.Remove(WP);
                     soundCanvas.IsEnabled = true;
                     this.IsEnabled = true;
-                    if (tsk.IsFaulted)
-                    {
-                        (sender as CheckBox).IsChecked = false;
-                        QMessage.Show(tsk.Exception.InnerException.Message, MessageBoxButton.OK);
-                    }
+                    uncheckFailedEffect(tsk, sender);
                 }));
             });
         }
@@ -1467,11 +1463,7 @@ namespace SoundEditor
                     soundCanvas.Children.Remove(WP);
                     soundCanvas.IsEnabled = true;
                     this.IsEnabled = true;
-                    if (tsk.IsFaulted)
-                    {
-                        (sender as CheckBox).IsChecked = false;
-                        QMessage.Show(tsk.Exception.InnerException.Message, MessageBoxButton.OK);
-                    }
+                    uncheckFailedEffect(tsk, sender);
                 }));
             });
 
@@ -1510,11 +1502,7 @@ namespace SoundEditor
                     soundCanvas.Children.Remove(WP);
                     soundCanvas.IsEnabled = true;
                     this.IsEnabled = true;
-                    if (tsk.IsFaulted)
-                    {
-                        (sender as CheckBox).IsChecked = false;
-                        QMessage.Show(tsk.Exception.InnerException.Message, MessageBoxButton.OK);
-                    }
+                    uncheckFailedEffect(tsk, sender);
                 }));
             });
 
@@ -1546,11 +1534,7 @@ namespace SoundEditor
                     soundCanvas.Children.Remove(WP);
                     soundCanvas.IsEnabled = true;
                     this.IsEnabled = true;
-                    if (tsk.IsFaulted)
-                    {
-                        (sender as CheckBox).IsChecked = false;
-                        QMessage.Show(tsk.Exception.InnerException.Message, MessageBoxButton.OK);
-                    }
+                    uncheckFailedEffect(tsk, sender);
                 }));
             });
 
@@ -1583,11 +1567,7 @@ namespace SoundEditor
                      soundCanvas.Children.Remove(WP);
                      soundCanvas.IsEnabled = true;
                      this.IsEnabled = true;
-                     if (tsk.IsFaulted)
-                     {
-                         (sender as CheckBox).IsChecked = false;
-                         QMessage.Show(tsk.Exception.InnerException.Message, MessageBoxButton.OK);
-                     }
+                     uncheckFailedEffect(tsk, sender);
                  }));
             });
            
@@ -1621,17 +1601,26 @@ namespace SoundEditor
                      soundCanvas.Children.Remove(WP);
                      soundCanvas.IsEnabled = true;
                      this.IsEnabled = true;
-                     if (tsk.IsFaulted)
-                     {
-                         (sender as CheckBox).IsChecked = false;
-                         QMessage.Show(tsk.Exception.InnerException.Message, MessageBoxButton.OK);
-                     }
+                     uncheckFailedEffect(tsk, sender);
                  }));
 
             });
 
 
 
+        }
+
+        /// <summary>
+        /// A failed effect leaves the sound unchanged: its box is unchecked, which rebuilds the
+        /// sound from the source, and the error is shown.
+        /// </summary>
+        private void uncheckFailedEffect(Task tsk, object sender)
+        {
+            if (tsk.IsFaulted)
+            {
+                (sender as CheckBox).IsChecked = false;
+                QMessage.Show(tsk.Exception.InnerException.Message, MessageBoxButton.OK);
+            }
         }
 
         private void effect_Unchecked(object sender, RoutedEventArgs e)
