@@ -250,11 +250,11 @@ namespace ImageEditor
             int i = 0;
             // pathOutImage starts as the input path, which normally exists. In that case the first
             // free name of the form "name(1).png", "name(2).png" and so on in the same folder is
-            // used. Path.GetExtension(".png") is always ".png".
+            // used.
             while (File.Exists(pathOutImage))
             {
                 pathOutImage = Path.GetDirectoryName(pathInImage) + @"\" + Path.GetFileNameWithoutExtension(pathInImage)
-                                                                + "(" + ++i + ")" + Path.GetExtension(".png");
+                                                                + "(" + ++i + ").png";
             }
 
             cutFckngImg();
@@ -312,9 +312,7 @@ namespace ImageEditor
         public Mat rgbToRgba(Mat src)
         {
             Mat dst = new Mat(src.Height, src.Width, MatType.CV_8UC4);
-            Cv2.Split(src);
             Cv2.CvtColor(src, dst, ColorConversionCodes.BGR2BGRA);
-            Cv2.Split(dst);
 
             return dst;
         }
@@ -326,14 +324,12 @@ namespace ImageEditor
         /// </summary>
         private void updateBrightnessContrast(Mat src, int brightness, float contrast, float transparency)
         {
-            Mat blueDelMat = new Mat(src.Height, src.Width, MatType.CV_8UC4);
+            Mat resultMat = new Mat(src.Height, src.Width, MatType.CV_8UC4);
             // Brightness slider 0..200 becomes an offset of -100..100. Contrast slider 0..30
             // becomes a gain of 0..3, and the defaults 100 and 10 leave pixels unchanged. Example:
             // channel 100 with brightness 150 and contrast 15 gives 100*1.5+50 = 200.
             brightness -= 100;
             contrast /= 10;
-            double offset = brightness;
-            double alpha = contrast;
             src.CvtColor(ColorConversionCodes.BGR2BGRA);
             for (int rows = 0; rows < src.Height; rows++)
             {
@@ -343,18 +339,17 @@ namespace ImageEditor
                     Vec4b temp = new Vec4b();
                     Vec4b oldIntensity = oldSource.Get<Vec4b>(rows, cols);
                     
-                    float tmpNum = 0;
-                    tmpNum = intensity.Item0 * (float)alpha + (float)offset;
+                    float tmpNum = intensity.Item0 * contrast + brightness;
                     // Clamping has to happen before the byte cast, because out-of-range floats
                     // cast to byte do not saturate.
                     if (tmpNum > 255) tmpNum = 255;
                     if (tmpNum < 0) tmpNum = 0;
                     temp.Item0 = (byte)(tmpNum);
-                    tmpNum = intensity.Item1 * (float)alpha + (float)offset;
+                    tmpNum = intensity.Item1 * contrast + brightness;
                     if (tmpNum > 255) tmpNum = 255;
                     if (tmpNum < 0) tmpNum = 0;
                     temp.Item1 = (byte)(tmpNum);
-                    tmpNum = intensity.Item2 * (float)alpha + (float)offset;
+                    tmpNum = intensity.Item2 * contrast + brightness;
                     if (tmpNum > 255) tmpNum = 255;
                     if (tmpNum < 0) tmpNum = 0;
                     temp.Item2 = (byte)(tmpNum);
@@ -366,11 +361,11 @@ namespace ImageEditor
                     if (tmpNum < 0) tmpNum = 0;
                     temp.Item3 = (byte)(tmpNum);
 
-                    blueDelMat.Set(rows, cols, temp);
+                    resultMat.Set(rows, cols, temp);
                 }
             }
 
-            source = blueDelMat;
+            source = resultMat;
         }
 
         /// <summary>
@@ -1119,7 +1114,6 @@ namespace ImageEditor
         /// </summary>
         private void deleteColor(int X, int Y, Mat mat)
         {
-            Mat blueDelMat = new Mat(mat.Height, mat.Width, MatType.CV_8UC4);
             Vec4b bgraTarget = mat.Get<Vec4b>(Y, X);
         
             for (int rows = 0; rows < mat.Height; rows++)
