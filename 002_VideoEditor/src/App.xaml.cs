@@ -18,14 +18,14 @@ namespace VideoEditor
                 string hour = DateTime.Now.Hour.ToString();
                 string minute = DateTime.Now.Minute.ToString();
                 string second = DateTime.Now.Second.ToString();
-                string milisecondDel = DateTime.Now.Millisecond.ToString();
+                string millisecond = DateTime.Now.Millisecond.ToString();
                 if (!Directory.Exists(resultDir))
                 {
                     Directory.CreateDirectory(resultDir);
                 }
                 // Time parts are not zero-padded, so month 3 appears as "_3_". The milliseconds
                 // keep names from colliding within one second.
-                string fileToSave = resultDir + @"video_" + year + @"_" + month + @"_" + day + @"_" + hour + @"_" + minute + @"_" + second + @"_" + milisecondDel + @"_.txt";
+                string fileToSave = resultDir + @"video_" + year + @"_" + month + @"_" + day + @"_" + hour + @"_" + minute + @"_" + second + @"_" + millisecond + @"_.txt";
                 Directory.CreateDirectory(Path.GetDirectoryName(fileToSave));
                 using (StreamWriter SW = new StreamWriter(fileToSave, false))
                 {

@@ -49,7 +49,6 @@ namespace VideoEditor
 
         private void MoveElement_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            var clickedTime = TimeLastClick;
             if (e.Source != this) return;
             // Capture keeps move events coming when the pointer leaves the window during a fast
             // drag.

@@ -318,7 +318,7 @@ namespace VideoEditor
             picID++;
             // Caps a series at 999 shots (picID counts the first shot too). This keeps every index
             // within the three digits that imagesToVideo names files with.
-            if (picID == (1000 - 1))
+            if (picID == 999)
             {
                 photoSessionTimer.Stop();
             }
@@ -408,10 +408,10 @@ namespace VideoEditor
         {
             // The argument is overwritten, so only the current time determines the name.
             date = DateTime.Now.ToString();
-            date = date.Replace(Convert.ToChar(58), Convert.ToChar(95));
-            date = date.Replace(Convert.ToChar(32), Convert.ToChar(95));
-            date = date.Replace(Convert.ToChar(46), Convert.ToChar(95));
-            date = date.Replace(Convert.ToChar(47), Convert.ToChar(95));
+            date = date.Replace(':', '_');
+            date = date.Replace(' ', '_');
+            date = date.Replace('.', '_');
+            date = date.Replace('/', '_');
             return date;
         }
 
@@ -639,12 +639,12 @@ namespace VideoEditor
         /// <summary>
         /// Заполняет comboBox числами от 0 до 59 
         /// </summary>
-        /// <param name="bomboBox">Объект comboBox</param>
-        private void fillingComboBox(ComboBox bomboBox)
+        /// <param name="comboBox">Объект comboBox</param>
+        private void fillingComboBox(ComboBox comboBox)
         {
             for (int i = 0; i < 60; i++)
             {
-                bomboBox.Items.Add(i);
+                comboBox.Items.Add(i);
             }
         }
 
