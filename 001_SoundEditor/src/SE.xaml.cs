@@ -208,8 +208,8 @@ namespace SoundEditor
             double rangeValue = rangeSlider.UpperValue - rangeSlider.LowerValue;
             // The playback byte position is mapped onto the slider range. For example, halfway
             // through the reader on a 20 to 60 range gives 40 before the start shift is added.
-            double ReywPos = (double)rangeSlider.waveOut.GetPosition() / rangeSlider.waveFileReader.Length * rangeValue + rangeSlider.LowerValue;
-            rangeSlider.rewindSlider.Value = rangeSlider.startPlayShift + ReywPos;
+            double rewindPos = (double)rangeSlider.waveOut.GetPosition() / rangeSlider.waveFileReader.Length * rangeValue + rangeSlider.LowerValue;
+            rangeSlider.rewindSlider.Value = rangeSlider.startPlayShift + rewindPos;
         }
         private void StartRec()
         {
@@ -540,14 +540,12 @@ namespace SoundEditor
                 }
                 else
                 {
-                    int kodeWaveLame = BitConverter.ToInt16(rangeSlider.sound.ToArray(), 34);
+                    int bitsPerSample = BitConverter.ToInt16(rangeSlider.sound.ToArray(), 34);
 
                     rangeSlider.sound.Seek(0, SeekOrigin.Begin);
-                    MemoryStream inStream = new MemoryStream();
-
                     WaveFileReader reader = new WaveFileReader(rangeSlider.sound);
 
-                    if (kodeWaveLame == 8) // данные кодируются 8 битами. И WaveFileReader способен читать только 16 и 32 битные форматы
+                    if (bitsPerSample == 8) // данные кодируются 8 битами. И WaveFileReader способен читать только 16 и 32 битные форматы
                     {
 
                         NAudio.Wave.WaveFormatConversionStream str = new WaveFormatConversionStream(new WaveFormat(), reader);
@@ -826,7 +824,7 @@ namespace SoundEditor
             {
                 // Each voice starts at a different phase, (i+1)/8 of pi, so the eight modulated
                 // delays do not move together.
-                buff[i] = (float)((i + 1) / (float)voices * 3.141592653589793238462643);
+                buff[i] = (float)((i + 1) / voices * Math.PI);
             }
 
             // Each step reads one stereo frame, which is a left float and a right float of 4 bytes
@@ -844,7 +842,7 @@ namespace SoundEditor
                 float buffFirstSmb = firstBufferSmb;
                 firstBufferSmb *= endDrive;
 
-                float step = (float)(middleDrive / voices);
+                float step = middleDrive / voices;
 
                 for (int i = 0; i < voices; i++)
                 {
@@ -854,7 +852,7 @@ namespace SoundEditor
 
                     // The read position trails the write position by a modulated delay that grows
                     // with the voice index.
-                    float bufferPosIncremental = posi - (smpStart + smpMult * (float)(Math.Sin(Math.PI * (buff[i] += phaseStep)) / (3.141592653589793 * buff[i]))) * (i + 1) * bufferMin;
+                    float bufferPosIncremental = posi - (smpStart + smpMult * (float)(Math.Sin(Math.PI * (buff[i] += phaseStep)) / (Math.PI * buff[i]))) * (i + 1) * bufferMin;
 
                     // Wraps the read position into the circular delay line of echoLong samples.
                     if (bufferPosIncremental < 0)
@@ -898,7 +896,6 @@ namespace SoundEditor
             float sampleRate = rangeSlider.waveFileReader.WaveFormat.SampleRate;
             float semitones = 0;
             float doublings = 6;
-            float pvDoublings = octaves;
             float echoLong = 50;
             float echoCrossFade = 20;
             float middleDrive = 0;
@@ -952,7 +949,7 @@ namespace SoundEditor
 
             // This is the pitch ratio. With 6 semitones and octaves 0.05 it is 2^(0.5+0.05), about
             // 1.46, and with -1.1 it is 2^(-0.6), about 0.66.
-            float scalePitch = (float)Math.Pow(2, ((doublings + semitones * 0.01f) / 12.0f + pvDoublings));
+            float scalePitch = (float)Math.Pow(2, ((doublings + semitones * 0.01f) / 12.0f + octaves));
             if (mVar != scalePitch)// кажется, пересчитывается некий коэфициент
             {
                 mVar = scalePitch;
@@ -990,8 +987,7 @@ namespace SoundEditor
                 float leftFirstBuff = buffer[buffPos] * (1 - leftAllBuff) + buffer[nextBuff] * leftAllBuff;
                 float leftSecondBuff = buffer[buffPos + dataStep] * (1 - leftAllBuff) + buffer[nextBuff + dataStep] * leftAllBuff;
 
-                float sPitch = scalePitch;
-                if (sPitch >= 1.0)
+                if (scalePitch >= 1.0)
                 {
                     float delta = firstBuffInventedKey;
                     if (delta > bufferStep)
@@ -1011,7 +1007,7 @@ namespace SoundEditor
                         float numberPhasedKey = processedBuffKey >= bufferSize + tempo - 1 ? bufferSize : processedBuffKey + 1;
                         leftFirstBuff = leftFirstBuff * leftFirstSmb + (1 - leftFirstSmb) * (buffer[(int)processedBuffKey] * (1 - leftAllBuff) + buffer[(int)numberPhasedKey] * leftAllBuff);
                         leftSecondBuff = leftSecondBuff * leftFirstSmb + (1 - leftFirstSmb) * (buffer[(int)processedBuffKey + dataStep] * (1 - leftAllBuff) + buffer[(int)numberPhasedKey + dataStep] * leftAllBuff);
-                        if (delta + sPitch > bufferStep + 1)
+                        if (delta + scalePitch > bufferStep + 1)
                         {
                             firstBuffInventedKey += phasedSizeMs;
                         }
@@ -1038,7 +1034,7 @@ namespace SoundEditor
                         float numberPhasedKey = processedBuffKey >= bufferSize + tempo - 1 ? bufferSize : processedBuffKey + 1;
                         leftFirstBuff = leftFirstBuff * leftFirstSmb + (1 - leftFirstSmb) * (buffer[(int)processedBuffKey] * (1 - leftAllBuff) + buffer[(int)numberPhasedKey] * leftAllBuff);
                         leftSecondBuff = leftSecondBuff * leftFirstSmb + (1 - leftFirstSmb) * (buffer[(int)processedBuffKey + dataStep] * (1 - leftAllBuff) + buffer[(int)numberPhasedKey + dataStep] * leftAllBuff);
-                        if (delta + sPitch < bufferStep + 1)
+                        if (delta + scalePitch < bufferStep + 1)
                         {
                             firstBuffInventedKey += phasedSizeMs;
                         }
@@ -1047,7 +1043,7 @@ namespace SoundEditor
 
                 // The read head moves by the pitch ratio per sample and wraps by one period inside
                 // the ring.
-                if ((firstBuffInventedKey += sPitch) >= bufferSize + tempo)
+                if ((firstBuffInventedKey += scalePitch) >= bufferSize + tempo)
                 {
                     firstBuffInventedKey -= tempo;
                 }
@@ -1055,7 +1051,7 @@ namespace SoundEditor
                 float bufferXSmb = firstBufferSmb;
                 float buffferYSmb = secondBufferSmb;
 
-                if (phaseVocode && sPitch > 1)
+                if (phaseVocode && scalePitch > 1)
                 {
                     iBuf0 = firstBufferSmb;
                     iBuf1 = secondBufferSmb;
@@ -1077,7 +1073,7 @@ namespace SoundEditor
                 secondBufferSmb = leftSecondBuff * middleDrive;
 
 
-                if (phaseVocode && (sPitch<1))
+                if (phaseVocode && (scalePitch<1))
                 {
                     iBuf0 = firstBufferSmb;
                     iBuf1 = secondBufferSmb;
@@ -1711,8 +1707,7 @@ namespace SoundEditor
                 // example, 1003 bytes becomes 1000.
                 for (; cutTo % 8 != 0; cutTo--) { }
 
-                byte[] sampleBytes = new byte[4];
-                sampleBytes = BitConverter.GetBytes(cutTo);
+                byte[] sampleBytes = BitConverter.GetBytes(cutTo);
                 MemoryStream newStreamSound = new MemoryStream();
                 newStreamSound.Write(rangeSlider.sound.ToArray(), 0, 54);
                 // The new data size replaces the old one at offset 54, so the header matches the
