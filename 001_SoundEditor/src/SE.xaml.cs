@@ -795,28 +795,28 @@ namespace SoundEditor
 
             // This is the delay line length in samples for 125 ms. At 44100 Hz it gives 5512.5
             // samples.
-            float echoLong = 125 * sampleRate * 0.001f;
+            float delayLength = 125 * sampleRate * 0.001f;
             float voices = 8.0f;
             float vSep = 16.0f;
             float inGain = 0.7f;
-            float middleDrive = -5.0f;
-            float endDrive = -2.0f;
+            float wetGain = -5.0f;
+            float dryGain = -2.0f;
 
-            int bufferStep = 0;
+            int writePos = 0;
             // The delay line lives in buff from index 16384 upward, and the first entries hold the
             // per-voice phases, so the two regions must not overlap.
-            int emptyBuffer = 16384;
+            int delayLineStart = 16384;
 
             // This is the base delay step per voice. At 44100 Hz it is 5512.5 / 8 * 0.7, about 482
             // samples.
-            float bufferMin = echoLong / voices * inGain;
+            float voiceDelay = delayLength / voices * inGain;
 
             float[] buff = new float[1000000];
 
             // The dB value is turned into a linear factor with 2^(dB/6). For example, -5 dB
             // becomes about 0.56.
-            middleDrive = (float)Math.Pow(2, middleDrive / 6.0f);
-            endDrive = (float)Math.Pow(2, endDrive / 6.0f);
+            wetGain = (float)Math.Pow(2, wetGain / 6.0f);
+            dryGain = (float)Math.Pow(2, dryGain / 6.0f);
 
             float phaseStep = (float)((vSep * 2.0f * Math.PI) / sampleRate);
 
@@ -831,55 +831,54 @@ namespace SoundEditor
             // each. This needs the 32-bit stereo layout produced by toWaveChannel32.
             for (int n = 58; n < data.Length; n += 8)
             {
-                float firstBufferSmb = BitConverter.ToSingle(data, n);
-                float secondBufferSmb = BitConverter.ToSingle(data, n + 4);
+                float leftSample = BitConverter.ToSingle(data, n);
+                float rightSample = BitConverter.ToSingle(data, n + 4);
 
-                if (bufferStep >= echoLong)
+                if (writePos >= delayLength)
                 {
-                    bufferStep = 0;
+                    writePos = 0;
                 }
 
-                float buffFirstSmb = firstBufferSmb;
-                firstBufferSmb *= endDrive;
+                float dryLeft = leftSample;
+                leftSample *= dryGain;
 
-                float step = middleDrive / voices;
+                float voiceGain = wetGain / voices;
 
                 for (int i = 0; i < voices; i++)
                 {
-                    float posi = bufferStep;
                     float smpStart = 0.5f;
                     float smpMult = 0.49f;
 
                     // The read position trails the write position by a modulated delay that grows
                     // with the voice index.
-                    float bufferPosIncremental = posi - (smpStart + smpMult * (float)(Math.Sin(Math.PI * (buff[i] += phaseStep)) / (Math.PI * buff[i]))) * (i + 1) * bufferMin;
+                    float readPos = writePos - (smpStart + smpMult * (float)(Math.Sin(Math.PI * (buff[i] += phaseStep)) / (Math.PI * buff[i]))) * (i + 1) * voiceDelay;
 
-                    // Wraps the read position into the circular delay line of echoLong samples.
-                    if (bufferPosIncremental < 0)
-                        bufferPosIncremental += echoLong;
+                    // Wraps the read position into the circular delay line of delayLength samples.
+                    if (readPos < 0)
+                        readPos += delayLength;
 
-                    if (bufferPosIncremental > echoLong)
-                        bufferPosIncremental -= echoLong;
+                    if (readPos > delayLength)
+                        readPos -= delayLength;
 
                     // This is the fractional part used for linear interpolation between two
                     // neighbouring delay samples.
-                    float leftAllSmb = (bufferPosIncremental - (int)bufferPosIncremental);
+                    float fraction = (readPos - (int)readPos);
 
-                    float nextSmp = (bufferPosIncremental >= echoLong - 1) ? 0 : bufferPosIncremental + 1;
-                    firstBufferSmb += ((buff[emptyBuffer + (int)bufferPosIncremental] * (1 - leftAllSmb) + buff[emptyBuffer + (int)nextSmp] * leftAllSmb)) * step;
+                    float nextPos = (readPos >= delayLength - 1) ? 0 : readPos + 1;
+                    leftSample += ((buff[delayLineStart + (int)readPos] * (1 - fraction) + buff[delayLineStart + (int)nextPos] * fraction)) * voiceGain;
                 }
 
                 // Only the dry left sample goes into the delay line, so the effect output is mono.
-                buff[emptyBuffer + bufferStep] = buffFirstSmb;
+                buff[delayLineStart + writePos] = dryLeft;
 
-                bufferStep++;
+                writePos++;
 
                 // The right channel is overwritten with the processed left one, so both output
                 // channels are equal.
-                secondBufferSmb = firstBufferSmb;
+                rightSample = leftSample;
 
-                newStream.Write(BitConverter.GetBytes(firstBufferSmb), 0, 4);
-                newStream.Write(BitConverter.GetBytes(secondBufferSmb), 0, 4);
+                newStream.Write(BitConverter.GetBytes(leftSample), 0, 4);
+                newStream.Write(BitConverter.GetBytes(rightSample), 0, 4);
             }
             rangeSlider.sound = newStream;
         }
@@ -894,213 +893,213 @@ namespace SoundEditor
             newStream.Write(data, 0, 58);
 
             float sampleRate = rangeSlider.waveFileReader.WaveFormat.SampleRate;
-            float semitones = 0;
-            float doublings = 6;
-            float echoLong = 50;
-            float echoCrossFade = 20;
-            float middleDrive = 0;
-            float peakLimit = -120;
+            float cents = 0;
+            float semitones = 6;
+            float periodMs = 50;
+            float crossFadeMs = 20;
+            float wetGain = 0;
+            float dryGain = -120;
             float mix = 1;
-            int tempo = (int)sampleRate;
-            float phasedSizeMs = 100;
+            int period = (int)sampleRate;
+            float crossFadeSize = 100;
             int bufferSize = 10000;
             // The buffer is sized for the 10000-sample offset plus one period plus a margin. The
             // right channel is stored dataStep samples further on, in the same array.
-            int needBufferSize = bufferSize + tempo + 1000;
-            int bufferStep = bufferSize;
+            int needBufferSize = bufferSize + period + 1000;
+            int writePos = bufferSize;
             int dataStep = needBufferSize - bufferSize;
-            float mVar = 1;
+            float filterPitch = 1;
             // A tiny constant is added to the filter output, probably to keep the filter state
             // from falling into denormal values.
-            float a = (float)Math.Pow(10, -20);
+            float antiDenormal = (float)Math.Pow(10, -20);
 
-            bool phaseVocode = true;
+            bool useFilter = true;
 
-            float firstBuffInventedKey = 0;
+            float readPos = 0;
 
             // The right channel sits dataStep samples after the left one, so the buffer holds
             // both rings for any sample rate.
             float[] buffer = new float[needBufferSize + dataStep];
 
-            float buf0 = 0, buf1 = 0, buf2 = 0, buf3 = 0, buf4 = 0, iBuf0, iBuf1;
+            float leftY2 = 0, leftX1 = 0, leftX2 = 0, leftY1 = 0, rightY1 = 0, leftX0, rightX0;
 
-            float iLPF0 = 0, iLPF1 = 0, iLPF2 = 0, iLPF3 = 0, diveFact = 0, diveMinusOneFact = 0, diveMathEFact = 0, diveMinusPiEFact = 0;
+            float rightX1 = 0, rightX2 = 0, a2 = 0, rightY2 = 0, b2 = 0, b1 = 0, b0 = 0, a1 = 0;
 
-            phaseVocode = mix > 0.5;
+            useFilter = mix > 0.5;
 
-            // The period is echoLong ms in samples. At 44100 Hz, 50 ms gives 2205 samples.
-            int shifterNumber = (int)(Math.Min(echoLong, 1000) * 0.001 * sampleRate);
-            if (shifterNumber != tempo)
+            // The period is periodMs in samples. At 44100 Hz, 50 ms gives 2205 samples.
+            int newPeriod = (int)(Math.Min(periodMs, 1000) * 0.001 * sampleRate);
+            if (newPeriod != period)
             {
-                tempo = shifterNumber;
+                period = newPeriod;
                 // The read head starts half a period ahead of the write head.
-                firstBuffInventedKey = bufferStep + tempo * 0.5f;
-                if (firstBuffInventedKey > bufferSize + tempo)
+                readPos = writePos + period * 0.5f;
+                if (readPos > bufferSize + period)
                 {
-                    firstBuffInventedKey -= tempo;
+                    readPos -= period;
                 }
             }
 
             // The crossfade length is 20 ms in samples, at most half the period. At 44100 Hz that
             // is 882 samples.
-            phasedSizeMs = (int)(echoCrossFade * 0.001 * sampleRate);
-            if (phasedSizeMs > shifterNumber * 0.5)
-                phasedSizeMs = shifterNumber * 0.5f;
+            crossFadeSize = (int)(crossFadeMs * 0.001 * sampleRate);
+            if (crossFadeSize > newPeriod * 0.5)
+                crossFadeSize = newPeriod * 0.5f;
 
             // This is the pitch ratio. With 6 semitones and octaves 0.05 it is 2^(0.5+0.05), about
             // 1.46, and with -1.1 it is 2^(-0.6), about 0.66.
-            float scalePitch = (float)Math.Pow(2, ((doublings + semitones * 0.01f) / 12.0f + octaves));
-            if (mVar != scalePitch)// кажется, пересчитывается некий коэфициент
+            float scalePitch = (float)Math.Pow(2, ((semitones + cents * 0.01f) / 12.0f + octaves));
+            if (filterPitch != scalePitch)// кажется, пересчитывается некий коэфициент
             {
-                mVar = scalePitch;
+                filterPitch = scalePitch;
                 // The filter cutoff is the inverse of the ratio when raising pitch and the ratio
                 // itself when lowering it. It is clamped so the tangent below stays finite.
-                float normFrequency = mVar > 1 ? 1 / mVar : mVar;
+                float normFrequency = filterPitch > 1 ? 1 / filterPitch : filterPitch;
                 if (normFrequency < 0.1f / sampleRate) normFrequency = 0.1f / sampleRate;
-                float qVar = 1;
+                float q = 1;
                 // These are the coefficients of a second-order low-pass filter. The same filter is
                 // used on the input when raising pitch and on the output when lowering it.
                 float w0 = (float)(1 / (Math.Tan(Math.PI * normFrequency * 0.5)));
-                diveFact = 1 / (1 + qVar * w0 + w0 * w0);
-                diveMinusOneFact = 2 * diveFact;
-                diveMathEFact = diveFact;
-                diveMinusPiEFact = 2 * (1 - w0 * w0) * diveFact;
-                iLPF2 = (1 - qVar * w0 + w0 * w0) * diveFact;
-                iLPF0 = iLPF1 = iLPF3 = buf0 = buf1 = buf2 = buf3 = buf4 = 0;
+                b2 = 1 / (1 + q * w0 + w0 * w0);
+                b1 = 2 * b2;
+                b0 = b2;
+                a1 = 2 * (1 - w0 * w0) * b2;
+                a2 = (1 - q * w0 + w0 * w0) * b2;
+                rightX1 = rightX2 = rightY2 = leftY2 = leftX1 = leftX2 = leftY1 = rightY1 = 0;
             }
             
 // -------------------------- Применить усиление то же самое ------------------------------------
-            peakLimit = (float)Math.Pow(2, peakLimit / 6.0f);
-            middleDrive = (float)Math.Pow(2, middleDrive / 6.0f);
+            dryGain = (float)Math.Pow(2, dryGain / 6.0f);
+            wetGain = (float)Math.Pow(2, wetGain / 6.0f);
 // ----------------------------------------------------------------------------------------------
             for (int n = 58; n < data.Length; n += 8)
             {
-                float firstBufferSmb = BitConverter.ToSingle(data, n);
-                float secondBufferSmb = BitConverter.ToSingle(data, n + 4);
+                float leftSample = BitConverter.ToSingle(data, n);
+                float rightSample = BitConverter.ToSingle(data, n + 4);
 
-                int buffPos = (int)firstBuffInventedKey;
-                float leftAllBuff = firstBuffInventedKey - buffPos;
+                int readIndex = (int)readPos;
+                float readFraction = readPos - readIndex;
 
                 // The next index wraps back by one period at the end of the ring, which keeps
                 // interpolation inside the buffer.
-                int nextBuff = buffPos >= bufferSize + tempo - 1 ? buffPos - (tempo) + 1 : buffPos + 1;
-                float leftFirstBuff = buffer[buffPos] * (1 - leftAllBuff) + buffer[nextBuff] * leftAllBuff;
-                float leftSecondBuff = buffer[buffPos + dataStep] * (1 - leftAllBuff) + buffer[nextBuff + dataStep] * leftAllBuff;
+                int nextIndex = readIndex >= bufferSize + period - 1 ? readIndex - (period) + 1 : readIndex + 1;
+                float readLeft = buffer[readIndex] * (1 - readFraction) + buffer[nextIndex] * readFraction;
+                float readRight = buffer[readIndex + dataStep] * (1 - readFraction) + buffer[nextIndex + dataStep] * readFraction;
 
                 if (scalePitch >= 1.0)
                 {
-                    float delta = firstBuffInventedKey;
-                    if (delta > bufferStep)
+                    float delta = readPos;
+                    if (delta > writePos)
                     {
-                        delta -= tempo;
+                        delta -= period;
                     }
                     // When the read head is about to cross the write head, it blends toward a copy
                     // one crossfade length away, so the jump is not heard as a click.
-                    if (delta >= (bufferStep - phasedSizeMs) && delta < bufferStep)
+                    if (delta >= (writePos - crossFadeSize) && delta < writePos)
                     {
-                        float leftFirstSmb = (bufferStep - delta) / phasedSizeMs;
-                        float processedBuffKey = firstBuffInventedKey + phasedSizeMs;
-                        if (processedBuffKey >= bufferSize + tempo)
+                        float fade = (writePos - delta) / crossFadeSize;
+                        float fadePos = readPos + crossFadeSize;
+                        if (fadePos >= bufferSize + period)
                         {
-                            processedBuffKey -= tempo;
+                            fadePos -= period;
                         }
-                        float numberPhasedKey = processedBuffKey >= bufferSize + tempo - 1 ? bufferSize : processedBuffKey + 1;
-                        leftFirstBuff = leftFirstBuff * leftFirstSmb + (1 - leftFirstSmb) * (buffer[(int)processedBuffKey] * (1 - leftAllBuff) + buffer[(int)numberPhasedKey] * leftAllBuff);
-                        leftSecondBuff = leftSecondBuff * leftFirstSmb + (1 - leftFirstSmb) * (buffer[(int)processedBuffKey + dataStep] * (1 - leftAllBuff) + buffer[(int)numberPhasedKey + dataStep] * leftAllBuff);
-                        if (delta + scalePitch > bufferStep + 1)
+                        float fadeNextPos = fadePos >= bufferSize + period - 1 ? bufferSize : fadePos + 1;
+                        readLeft = readLeft * fade + (1 - fade) * (buffer[(int)fadePos] * (1 - readFraction) + buffer[(int)fadeNextPos] * readFraction);
+                        readRight = readRight * fade + (1 - fade) * (buffer[(int)fadePos + dataStep] * (1 - readFraction) + buffer[(int)fadeNextPos + dataStep] * readFraction);
+                        if (delta + scalePitch > writePos + 1)
                         {
-                            firstBuffInventedKey += phasedSizeMs;
+                            readPos += crossFadeSize;
                         }
                     }
                 }
                 else
                 {
-                    float delta = firstBuffInventedKey;
-                    if (delta < bufferStep)
+                    float delta = readPos;
+                    if (delta < writePos)
                     {
-                        delta += tempo;
+                        delta += period;
                     }
-                    if (delta >= bufferStep && delta < bufferStep + phasedSizeMs)
+                    if (delta >= writePos && delta < writePos + crossFadeSize)
                     {
                         // This is the mirror case for a ratio below 1, where the write head
                         // overtakes the read head.
-                        float leftFirstSmb = (delta - (bufferStep)) / phasedSizeMs;
-                        float processedBuffKey = firstBuffInventedKey + phasedSizeMs;
+                        float fade = (delta - (writePos)) / crossFadeSize;
+                        float fadePos = readPos + crossFadeSize;
 
-                        if (processedBuffKey >= bufferSize + tempo)
+                        if (fadePos >= bufferSize + period)
                         {
-                            processedBuffKey -= tempo;
+                            fadePos -= period;
                         }
-                        float numberPhasedKey = processedBuffKey >= bufferSize + tempo - 1 ? bufferSize : processedBuffKey + 1;
-                        leftFirstBuff = leftFirstBuff * leftFirstSmb + (1 - leftFirstSmb) * (buffer[(int)processedBuffKey] * (1 - leftAllBuff) + buffer[(int)numberPhasedKey] * leftAllBuff);
-                        leftSecondBuff = leftSecondBuff * leftFirstSmb + (1 - leftFirstSmb) * (buffer[(int)processedBuffKey + dataStep] * (1 - leftAllBuff) + buffer[(int)numberPhasedKey + dataStep] * leftAllBuff);
-                        if (delta + scalePitch < bufferStep + 1)
+                        float fadeNextPos = fadePos >= bufferSize + period - 1 ? bufferSize : fadePos + 1;
+                        readLeft = readLeft * fade + (1 - fade) * (buffer[(int)fadePos] * (1 - readFraction) + buffer[(int)fadeNextPos] * readFraction);
+                        readRight = readRight * fade + (1 - fade) * (buffer[(int)fadePos + dataStep] * (1 - readFraction) + buffer[(int)fadeNextPos + dataStep] * readFraction);
+                        if (delta + scalePitch < writePos + 1)
                         {
-                            firstBuffInventedKey += phasedSizeMs;
+                            readPos += crossFadeSize;
                         }
                     }
                 }
 
                 // The read head moves by the pitch ratio per sample and wraps by one period inside
                 // the ring.
-                if ((firstBuffInventedKey += scalePitch) >= bufferSize + tempo)
+                if ((readPos += scalePitch) >= bufferSize + period)
                 {
-                    firstBuffInventedKey -= tempo;
+                    readPos -= period;
                 }
 
-                float bufferXSmb = firstBufferSmb;
-                float buffferYSmb = secondBufferSmb;
+                float dryLeft = leftSample;
+                float dryRight = rightSample;
 
-                if (phaseVocode && scalePitch > 1)
+                if (useFilter && scalePitch > 1)
                 {
-                    iBuf0 = firstBufferSmb;
-                    iBuf1 = secondBufferSmb;
-                    firstBufferSmb = diveMathEFact * firstBufferSmb + diveMinusOneFact * buf1 + diveFact * buf2 - diveMinusPiEFact * buf3 - iLPF2 * buf0 + a;
-                    secondBufferSmb = diveMathEFact * secondBufferSmb + diveMinusOneFact * iLPF0 + diveFact * iLPF1 - diveMinusPiEFact * buf4 - iLPF2 * iLPF3 + a;
-                    buf2 = buf1;
-                    buf1 = iBuf0;
-                    iLPF1 = iLPF0;
-                    iLPF0 = iBuf1;
-                    buf0 = buf3;
-                    buf3 = firstBufferSmb;
-                    iLPF3 = buf4;
-                    buf4 = secondBufferSmb;
+                    leftX0 = leftSample;
+                    rightX0 = rightSample;
+                    leftSample = b0 * leftSample + b1 * leftX1 + b2 * leftX2 - a1 * leftY1 - a2 * leftY2 + antiDenormal;
+                    rightSample = b0 * rightSample + b1 * rightX1 + b2 * rightX2 - a1 * rightY1 - a2 * rightY2 + antiDenormal;
+                    leftX2 = leftX1;
+                    leftX1 = leftX0;
+                    rightX2 = rightX1;
+                    rightX1 = rightX0;
+                    leftY2 = leftY1;
+                    leftY1 = leftSample;
+                    rightY2 = rightY1;
+                    rightY1 = rightSample;
                 }
-                buffer[bufferStep] = firstBufferSmb;
-                buffer[bufferStep + dataStep] = secondBufferSmb;
+                buffer[writePos] = leftSample;
+                buffer[writePos + dataStep] = rightSample;
 
-                firstBufferSmb = leftFirstBuff * middleDrive;
-                secondBufferSmb = leftSecondBuff * middleDrive;
+                leftSample = readLeft * wetGain;
+                rightSample = readRight * wetGain;
 
 
-                if (phaseVocode && (scalePitch<1))
+                if (useFilter && (scalePitch<1))
                 {
-                    iBuf0 = firstBufferSmb;
-                    iBuf1 = secondBufferSmb;
-                    firstBufferSmb = diveMathEFact * firstBufferSmb + diveMinusOneFact * buf1 + diveFact * buf2 - diveMinusPiEFact * buf3 - iLPF2 * buf0 + a;
-                    secondBufferSmb = diveMathEFact * secondBufferSmb + diveMinusOneFact * iLPF0 + diveFact * iLPF1 - diveMinusPiEFact * buf4 - iLPF2 * iLPF3 + a;
-                    buf2 = buf1;
-                    buf1 = iBuf0;
-                    iLPF1 = iLPF0;
-                    iLPF0 = iBuf1;
-                    buf0 = buf3;
-                    buf3 = firstBufferSmb;
-                    iLPF3 = buf4;
-                    buf4 = secondBufferSmb;
+                    leftX0 = leftSample;
+                    rightX0 = rightSample;
+                    leftSample = b0 * leftSample + b1 * leftX1 + b2 * leftX2 - a1 * leftY1 - a2 * leftY2 + antiDenormal;
+                    rightSample = b0 * rightSample + b1 * rightX1 + b2 * rightX2 - a1 * rightY1 - a2 * rightY2 + antiDenormal;
+                    leftX2 = leftX1;
+                    leftX1 = leftX0;
+                    rightX2 = rightX1;
+                    rightX1 = rightX0;
+                    leftY2 = leftY1;
+                    leftY1 = leftSample;
+                    rightY2 = rightY1;
+                    rightY1 = rightSample;
                 }
  
-                // The dry input is mixed back in at the peakLimit level. The -120 dB setting makes
+                // The dry input is mixed back in at the dryGain level. The -120 dB setting makes
                 // this about 2^-20, so nearly nothing is added.
-                firstBufferSmb += bufferXSmb * peakLimit;
-                secondBufferSmb += buffferYSmb * peakLimit;
+                leftSample += dryLeft * dryGain;
+                rightSample += dryRight * dryGain;
 
-                if ((bufferStep += 1) >= bufferSize + tempo) // если значение текущей точки звука больше размера буффера
+                if ((writePos += 1) >= bufferSize + period) // если значение текущей точки звука больше размера буффера
                 {
-                    bufferStep -= tempo;
+                    writePos -= period;
                 }
 
-                newStream.Write(BitConverter.GetBytes(firstBufferSmb), 0, 4); // конвертация в байты
-                newStream.Write(BitConverter.GetBytes(secondBufferSmb), 0, 4);
+                newStream.Write(BitConverter.GetBytes(leftSample), 0, 4); // конвертация в байты
+                newStream.Write(BitConverter.GetBytes(rightSample), 0, 4);
             }
 
             // The result is returned through ref, so callers can process private copies. The Xenos
@@ -1142,15 +1141,15 @@ namespace SoundEditor
             inputBlend = (float)Math.Pow(2.0, dryLeft / 6.0f);
 
             float[] dl = new float[1000000];
-            float mCF;
+            float delaySamples;
             float panningLeft;
             float panningRight;
 
             if (delayTime == 0)
-                mCF = Math.Min(oneStep / maxDelayTime * sampleRate, 500000);
+                delaySamples = Math.Min(oneStep / maxDelayTime * sampleRate, 500000);
 
             else
-                mCF = Math.Min(delayTime * sampleRate / 1000, 500000);
+                delaySamples = Math.Min(delayTime * sampleRate / 1000, 500000);
 
 
             float pongValue = 0;
@@ -1179,7 +1178,7 @@ namespace SoundEditor
 
                 // When the delay length is reached, the index restarts and pongStereo flips
                 // between 0 and 1.
-                if ((pong += 1) >= mCF)
+                if ((pong += 1) >= delaySamples)
                 {
                     pong = 0;
                     pongStereo = (pongStereo * -1) + 1;
@@ -1188,12 +1187,12 @@ namespace SoundEditor
 
                 // Both delayed channels are averaged before being panned back, which is why the
                 // comment speaks of stereo suppression.
-                float insideAllSmb = (firstDl + secondDl) / 2; // подавление стерео
+                float delayedMono = (firstDl + secondDl) / 2; // подавление стерео
                 panningLeft = pangain + delayStereoPan * 0.01f * pongValue;
                 panningRight = 1.0f - panningLeft;
 
-                firstSound = (firstSound * inputBlend) + (insideAllSmb * inputFdBack * panningLeft);
-                secondSound = (secondSound * inputBlend) + (insideAllSmb * inputFdBack * panningRight);
+                firstSound = (firstSound * inputBlend) + (delayedMono * inputFdBack * panningLeft);
+                secondSound = (secondSound * inputBlend) + (delayedMono * inputFdBack * panningRight);
 
                 newStream.Write(BitConverter.GetBytes(firstSound), 0, 4);
                 newStream.Write(BitConverter.GetBytes(secondSound), 0, 4);
@@ -1249,21 +1248,21 @@ namespace SoundEditor
             float lowFreqLimit = Math.Min(lowFreqHz, sampleRate) / sampleRate;
             float highFreqLimit = Math.Max(Math.Min(highFreqHz, sampleRate) / sampleRate, lowFreqLimit);
 
-            float lowGain1DFortyFactor = 1 - lowDriveTrim;
-            float lowMidGain1DFortyFactor = 1 - lowMidDriveTrim;
-            float highMidGain1DFortyFactor = 1 - highMidDriveTrim;
+            float lowCleanMix = 1 - lowDriveTrim;
+            float lowMidCleanMix = 1 - lowMidDriveTrim;
+            float highMidCleanMix = 1 - highMidDriveTrim;
 
             float actualLowGain = (float)(Math.Exp(lowGain * gainFactor));
             float actualLowMidGain = (float)(Math.Exp(lowMidGain * gainFactor));
             float actualHighMidGain = (float)(Math.Exp(highMidGain * gainFactor));
 
-            float lowGainCalcOne = lowDriveTrim * actualLowGain * lowDriveTrimAdjsuted;
-            float lowMidGainCalcOne = lowMidDriveTrim * actualLowMidGain * lowMidDriveTrimAdjsuted;
-            float highMidGainCalcOne = highMidDriveTrim * actualHighMidGain * highMidDriveTrimAdjsuted;
+            float lowDrivenGain = lowDriveTrim * actualLowGain * lowDriveTrimAdjsuted;
+            float lowMidDrivenGain = lowMidDriveTrim * actualLowMidGain * lowMidDriveTrimAdjsuted;
+            float highMidDrivenGain = highMidDriveTrim * actualHighMidGain * highMidDriveTrimAdjsuted;
 
-            float lowGainCalcTwo = lowGain1DFortyFactor * actualLowGain;
-            float lowMidGainCalcTwo = lowMidGain1DFortyFactor * actualLowMidGain;
-            float highMidGainCalcTwo = highMidGain1DFortyFactor * actualHighMidGain;
+            float lowCleanGain = lowCleanMix * actualLowGain;
+            float lowMidCleanGain = lowMidCleanMix * actualLowMidGain;
+            float highMidCleanGain = highMidCleanMix * actualHighMidGain;
 
             float leftXn = 0;
             float leftYn = 0;
@@ -1272,50 +1271,50 @@ namespace SoundEditor
 
             for (int n = 58; n < data.Length; n += 8)
             {
-                float firstBufferSmb = BitConverter.ToSingle(data, n);
-                float secondBufferSmb = BitConverter.ToSingle(data, n+4);
+                float leftSample = BitConverter.ToSingle(data, n);
+                float rightSample = BitConverter.ToSingle(data, n+4);
 
                 float prevLeftXn = leftXn;
                 // A one-pole integrator is used: the high band is the input minus the low-passed
                 // signal at 2400 Hz, and the low band is the low-passed signal at 240 Hz.
-                leftXn = (firstBufferSmb + leftXn) - (highFreqLimit * prevLeftXn);
-                float leftHigh = firstBufferSmb - (leftXn * highFreqLimit);
+                leftXn = (leftSample + leftXn) - (highFreqLimit * prevLeftXn);
+                float leftHigh = leftSample - (leftXn * highFreqLimit);
 
                 float prevLeftYn = leftYn;
-                leftYn = (firstBufferSmb + leftYn) - (lowFreqLimit * prevLeftYn);
+                leftYn = (leftSample + leftYn) - (lowFreqLimit * prevLeftYn);
                 float leftLow = leftYn * lowFreqLimit;
                 // The mid band is whatever is left, so low, mid and high always add up to the
                 // input.
-                float leftMid = firstBufferSmb - leftLow - leftHigh;
+                float leftMid = leftSample - leftLow - leftHigh;
 
                 float prevRightXn = rightXn;
-                rightXn = (secondBufferSmb + rightXn) - (highFreqLimit * prevRightXn);
-                float rightHigh = secondBufferSmb - (rightXn * highFreqLimit);
+                rightXn = (rightSample + rightXn) - (highFreqLimit * prevRightXn);
+                float rightHigh = rightSample - (rightXn * highFreqLimit);
 
                 float prevRightYn = rightYn;
-                rightYn = (secondBufferSmb + rightYn) - (lowFreqLimit * prevRightYn);
+                rightYn = (rightSample + rightYn) - (lowFreqLimit * prevRightYn);
                 float rightLow = rightYn * lowFreqLimit;
-                float rightMid = secondBufferSmb - rightLow - rightHigh;
+                float rightMid = rightSample - rightLow - rightHigh;
 
                 // The drive path gives soft saturation: larger samples get less gain because of
                 // the 1 - |x*k| term.
-                float leftDriven = lowGainCalcOne * leftLow * (1 - Math.Abs(leftLow * lowCompFeedback))
-                    + lowMidGainCalcOne * leftMid * (1 - Math.Abs(leftMid * lowMidCompFeedback))
-                    + highMidGainCalcOne * leftHigh * (1 - Math.Abs(leftHigh * highMidCompFeedback));
+                float leftDriven = lowDrivenGain * leftLow * (1 - Math.Abs(leftLow * lowCompFeedback))
+                    + lowMidDrivenGain * leftMid * (1 - Math.Abs(leftMid * lowMidCompFeedback))
+                    + highMidDrivenGain * leftHigh * (1 - Math.Abs(leftHigh * highMidCompFeedback));
 
-                float leftClean = leftLow * lowGainCalcTwo + leftMid * lowMidGainCalcTwo + leftHigh * highMidGainCalcTwo;
+                float leftClean = leftLow * lowCleanGain + leftMid * lowMidCleanGain + leftHigh * highMidCleanGain;
 
-                float rightDriven = lowGainCalcOne * rightLow * (1 - Math.Abs(rightLow * lowCompFeedback))
-                    + lowMidGainCalcOne * rightMid * (1 - Math.Abs(rightMid * lowMidCompFeedback))
-                    + highMidGainCalcOne * rightHigh * (1 - Math.Abs(rightHigh * highMidCompFeedback));
+                float rightDriven = lowDrivenGain * rightLow * (1 - Math.Abs(rightLow * lowCompFeedback))
+                    + lowMidDrivenGain * rightMid * (1 - Math.Abs(rightMid * lowMidCompFeedback))
+                    + highMidDrivenGain * rightHigh * (1 - Math.Abs(rightHigh * highMidCompFeedback));
 
-                float rightClean = rightLow * lowGainCalcTwo + rightMid * lowMidGainCalcTwo + rightHigh * highMidGainCalcTwo;
+                float rightClean = rightLow * lowCleanGain + rightMid * lowMidCleanGain + rightHigh * highMidCleanGain;
 
-                firstBufferSmb = leftClean + leftDriven;
-                secondBufferSmb = rightClean + rightDriven;
+                leftSample = leftClean + leftDriven;
+                rightSample = rightClean + rightDriven;
 
-                newStream.Write(BitConverter.GetBytes(firstBufferSmb), 0, 4);
-                newStream.Write(BitConverter.GetBytes(secondBufferSmb), 0, 4);
+                newStream.Write(BitConverter.GetBytes(leftSample), 0, 4);
+                newStream.Write(BitConverter.GetBytes(rightSample), 0, 4);
             }
             rangeSlider.sound = newStream;
 
@@ -1384,24 +1383,24 @@ namespace SoundEditor
                     int lmin = Math.Min(negativeByteArray.Length, Math.Min(mainByteArray.Length, positiveByteArray.Length));
                     for (int n = 58; n < lmin; n += 8)
                     {
-                        float oldStreamSmbFirst = BitConverter.ToSingle(mainByteArray, n);
-                        float oldStreamSmbSecond = BitConverter.ToSingle(mainByteArray, n + 4);
+                        float mainLeft = BitConverter.ToSingle(mainByteArray, n);
+                        float mainRight = BitConverter.ToSingle(mainByteArray, n + 4);
 
-                        float positiveSmbK = BitConverter.ToSingle(positiveByteArray, n);
-                        float positiveSmbL = BitConverter.ToSingle(positiveByteArray, n + 4);
+                        float positiveLeft = BitConverter.ToSingle(positiveByteArray, n);
+                        float positiveRight = BitConverter.ToSingle(positiveByteArray, n + 4);
 
-                        float fromOne = BitConverter.ToSingle(negativeByteArray, n);
-                        float negativeSmbSecond = BitConverter.ToSingle(negativeByteArray, n + 4);
+                        float negativeLeft = BitConverter.ToSingle(negativeByteArray, n);
+                        float negativeRight = BitConverter.ToSingle(negativeByteArray, n + 4);
 
                         // Three signals are summed and halved, which gives a level about 1.5 times
                         // a single source.
                         newStream2.Write(BitConverter.GetBytes(
-                           (oldStreamSmbFirst+fromOne+positiveSmbK)/2
+                           (mainLeft+negativeLeft+positiveLeft)/2
                             ), 0, 4);
 
                         newStream2.Write(BitConverter.GetBytes(
 
-                            (oldStreamSmbSecond+ positiveSmbL+negativeSmbSecond)/2
+                            (mainRight+ positiveRight+negativeRight)/2
                            ), 0, 4);
 
 
