@@ -773,9 +773,9 @@ namespace SoundEditor
             MemoryStream ms1 = new MemoryStream();
 
             // IgnoreDisposeStream lets Close finish the header while ms1 stays usable.
-            Stream n = new WaveFileWriter(new NAudio.Utils.IgnoreDisposeStream(ms1), wc32.WaveFormat);
-            n.Write(data, 0, data.Length);
-            n.Close();
+            Stream writer = new WaveFileWriter(new NAudio.Utils.IgnoreDisposeStream(ms1), wc32.WaveFormat);
+            writer.Write(data, 0, data.Length);
+            writer.Close();
 
             ms1.Seek(0, SeekOrigin.Begin);
             rangeSlider.sound = ms1;
