@@ -342,6 +342,14 @@ namespace SoundEditor
             }
         }
         
+        /// <summary>
+        /// True when no effect box is checked, so the sound is the source, at most trimmed.
+        /// </summary>
+        private bool noEffectsChecked()
+        {
+            return (effectGaint.IsChecked == false) && (effectEcho.IsChecked == false) && (effectGnome.IsChecked == false) && (effectPhone.IsChecked == false) && (effectXenos.IsChecked == false) && (effectRobot.IsChecked == false);
+        }
+
         private void SaveToCollection()
         {
             if(rangeSlider.waveOut!=null)
@@ -359,7 +367,7 @@ namespace SoundEditor
             {
                 // Bits per sample are read at WAV header offset 34.
                 int bitsPerSample = BitConverter.ToInt16(rangeSlider.sound.ToArray(), 34);
-                bool noEffects = (effectGaint.IsChecked == false) && (effectEcho.IsChecked == false) && (effectGnome.IsChecked == false) && (effectPhone.IsChecked == false) && (effectXenos.IsChecked == false) && (effectRobot.IsChecked == false);
+                bool noEffects = noEffectsChecked();
 
                 // An MP3 with no trim and no effects is copied as is rather than encoded again.
                 if ((rangeSlider.sourceSound.Length == rangeSlider.sound.Length) && extension == ".mp3" && noEffects && pathToFile != saveFileDialog.FileName)
@@ -533,7 +541,7 @@ namespace SoundEditor
                 // encode.
                 if ((rangeSlider.sourceSound.Length == rangeSlider.sound.Length) && (pathToFile != "") 
                     && (extension == ".mp3")
-                    && (effectGaint.IsChecked == false) && (effectEcho.IsChecked == false) && (effectGnome.IsChecked == false) && (effectPhone.IsChecked == false) && (effectXenos.IsChecked == false) && (effectRobot.IsChecked == false)
+                    && noEffectsChecked()
                     )
                 {
                     File.Copy(pathToFile, reserveName);
